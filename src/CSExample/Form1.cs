@@ -1079,6 +1079,7 @@ namespace CSExample
 
                 // Send Datagram
                 var udpClient = new UdpClient();
+                udpClient.EnableBroadcast = true;
                 // Each entry is the directed broadcast of a local IPv4 subnet. A send that fails
                 // on one subnet is skipped so the others still get the probe.
                 foreach (var ip in DetectedBroadcastList)

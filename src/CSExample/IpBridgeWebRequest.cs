@@ -47,6 +47,7 @@ namespace CSExample
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 String responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                response.Close();
 
                 JsonObject niceresponse = new JsonObject(responseString);
 
@@ -95,6 +96,7 @@ namespace CSExample
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 String responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                response.Close();
 
                 JsonObject niceresponse = new JsonObject(responseString);
                 try
@@ -163,6 +165,7 @@ namespace CSExample
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 String responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                response.Close();
 
                 JsonObject niceresponse = new JsonObject(responseString);
                 try
@@ -221,6 +224,7 @@ namespace CSExample
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 String responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                response.Close();
 
                 JsonObject niceresponse = new JsonObject(responseString);
                 try
