@@ -55,8 +55,11 @@ namespace VirtualSerialForIpBridge.Tests
         public void CheckTheConnectionLogsTheResult()
         {
             form.SetText("passwordTextBox", "wrong");
-            form.Press("testDeviceButton");
-            form.Press("testDeviceButton");
+            Ui.Run(() =>
+            {
+                form.Press("testDeviceButton");
+                form.Press("testDeviceButton");
+            });
             form.WaitForLog("Connected!!Wrong username or password");
             Assert.Contains("already connecting", form.TextOf("editLog"));
             Assert.Null(Form1.SessionId);
