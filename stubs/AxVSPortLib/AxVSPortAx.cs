@@ -150,7 +150,7 @@ namespace AxVSPortLib
             {
                 Port existing;
                 if (port != null || !Ports.TryGetValue(name, out existing)) return false;
-                if (existing.Owner != null) existing.Owner.port = null;
+                existing.Owner.port = null;
                 existing.Owner = this;
                 port = existing;
             }
