@@ -22,18 +22,31 @@ namespace VirtualSerialForIpBridge.Tests
         private static Form StartHost()
         {
             Form host = null;
+            Exception error = null;
             var ready = new ManualResetEvent(false);
             var thread = new Thread(() =>
             {
-                host = new Form();
-                var handle = host.Handle;
+                try
+                {
+                    // Mono's System.Drawing opens an X connection and closes it at once as it starts;
+                    // Xvfb may drop a connection opened right after that, so WinForms opens its own later.
+                    new System.Drawing.Bitmap(1, 1).Dispose();
+                    Thread.Sleep(500);
+                    host = new Form();
+                    var handle = host.Handle;
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
                 ready.Set();
-                Application.Run();
+                if (error == null) Application.Run();
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
             ready.WaitOne();
+            if (error != null) throw error;
             return host;
         }
 
