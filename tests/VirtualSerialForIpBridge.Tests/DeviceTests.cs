@@ -89,7 +89,7 @@ namespace VirtualSerialForIpBridge.Tests
                 application.GetStream().Write(hello, 0, hello.Length);
                 var echo = new byte[5];
                 var read = 0;
-                try { while (read < 5) read += application.GetStream().Read(echo, read, 5 - read); } catch (Exception) { throw new Exception(form.TextOf("editLog") + "|" + form.TextOf("textRecv") + "|" + form.TextOf("textSent")); }
+                while (read < 5) read += application.GetStream().Read(echo, read, 5 - read);
                 Assert.Equal("hello", Encoding.ASCII.GetString(echo));
                 Ui.WaitFor(() => form.TextOf("textSent") == "5", "Sent counter");
                 Assert.Equal("5", form.TextOf("textRecv"));
