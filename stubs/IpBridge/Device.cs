@@ -25,7 +25,8 @@ namespace IpBridge
         private readonly HttpListener http = new HttpListener();
         private readonly UdpClient discovery;
         private readonly HashSet<string> sessions = new HashSet<string>();
-        // What the serial line has looped back, each piece under the timestamp it arrived with.
+        // What the serial line has looped back and no subscriber has moved past yet, each piece under
+        // the timestamp it arrived with.
         private readonly List<KeyValuePair<long, byte[]>> serial = new List<KeyValuePair<long, byte[]>>();
         private long lastTimestamp;
 
@@ -167,12 +168,14 @@ namespace IpBridge
             }
         }
 
-        /// <summary>Waits up to timeout ms for serial bytes newer than timestamp.</summary>
+        /// <summary>Drops the bytes at or below timestamp, which the subscriber has had, and waits up
+        /// to timeout ms for serial bytes newer than it.</summary>
         private JObject Subscribe(int timeout, long timestamp)
         {
             var until = DateTime.UtcNow.AddMilliseconds(timeout);
             lock (serial)
             {
+                serial.RemoveAll(piece => piece.Key <= timestamp);
                 while (lastTimestamp <= timestamp)
                 {
                     var left = until - DateTime.UtcNow;
