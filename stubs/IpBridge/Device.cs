@@ -181,7 +181,7 @@ namespace IpBridge
                     var left = until - DateTime.UtcNow;
                     if (left <= TimeSpan.Zero || !Monitor.Wait(serial, left)) break;
                 }
-                var data = serial.Where(piece => piece.Key > timestamp).SelectMany(piece => piece.Value).ToArray();
+                var data = serial.SelectMany(piece => piece.Value).ToArray();
                 var answer = Error("");
                 answer["timestamp"] = Math.Max(timestamp, lastTimestamp).ToString();
                 answer["data"] = Convert.ToBase64String(data);
