@@ -11,6 +11,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Resources;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -68,6 +69,7 @@ namespace CSExample
         private Button btnDcd;
         private Button btnRi;
         private bool isTransmitting = false;
+        private int transferRound;
         private Label labelVirtualPortName;
         private TextBox strPort1;
 
@@ -268,7 +270,10 @@ namespace CSExample
             _stringFlags.Alignment = StringAlignment.Center;
             _stringFlags.LineAlignment = StringAlignment.Center;
             g.DrawString(_tabPage.Text, _tabFont,
-                _textBrush, _tabBounds, new StringFormat(_stringFlags));
+                _textBrush, _tabBounds, _stringFlags);
+            _tabFont.Dispose();
+            _textBrush.Dispose();
+            _stringFlags.Dispose();
         }
 
         private string ReadSetting(string key)
@@ -915,8 +920,12 @@ namespace CSExample
 
                 // The probe is broadcast to port 2000, where this listener is also bound, so the
                 // host can receive its own "PIN#". That echo is dropped, and a device that answers
-                // more than once is listed only once.
-                if (!message.Equals("PIN#") && !DetectedDevicesList.Contains(message)) DetectedDevicesList.Add(message);
+                // more than once is listed only once. The list is changed on the UI thread, where
+                // searchTimer_Tick binds it.
+                BeginInvoke(new Action(() =>
+                {
+                    if (!message.Equals("PIN#") && !DetectedDevicesList.Contains(message)) DetectedDevicesList.Add(message);
+                }));
 
                 // Each datagram re-arms the receive, so the loop runs until searchTimer_Tick
                 // closes udpServer. The EndReceive that then fails lands in the empty catch and
@@ -1024,15 +1033,15 @@ namespace CSExample
 
         /// <summary>
         /// Waits only when the device returned no data, so reads follow each other directly while
-        /// data keeps arriving.
+        /// data keeps arriving. A loop of an earlier port (round) ends when its pending read returns.
         /// </summary>
-        private async Task ReadDataFromIpBridge(string ip)
+        private async Task ReadDataFromIpBridge(string ip, int round)
         {
             byte[] output;
-            while (isTransmitting && (SessionId != null))
+            while (isTransmitting && (SessionId != null) && round == transferRound)
             {
                 output = IpBridgeRequest.ReceiveSerialData(ip, SessionId, isHttpsCheckBox.Checked);
-                if (output != null)
+                if (output != null && round == transferRound)
                 {
                     // Data from the device is written to the virtual port and counted as Sent.
                     // Data read from the virtual port is counted as Received.
@@ -1225,17 +1234,17 @@ namespace CSExample
                 searchButton.Text = resMan.GetString("search", cultInfo);
                 searchLabel.Text = resMan.GetString("detectedDevices", cultInfo);
                 labelVirtualPortName.Text = resMan.GetString("virtualSerialPort", cultInfo);
-                btnCreatePort.Text = resMan.GetString("createPort", cultInfo);
+                btnCreatePort.Text = resMan.GetString(axVSPortAx1.IsCreated ? "deletePort" : "createPort", cultInfo);
                 btnResetBus.Text = resMan.GetString("resetBus", cultInfo);
                 serialPortSettingsGroupBox.Text = resMan.GetString("serialPortSetting", cultInfo);
                 BuildPortSettings();
                 labelReceivedBytes.Text = resMan.GetString("received", cultInfo);
                 labelSentBytes.Text = resMan.GetString("sent", cultInfo);
                 btnSettings.Text = resMan.GetString("setSettings", cultInfo);
-                btnRi.Text = resMan.GetString("setRingOn", cultInfo);
-                btnDcd.Text = resMan.GetString("setDcdOff", cultInfo);
-                btnDsr.Text = resMan.GetString("setDsrOff", cultInfo);
-                btnCts.Text = resMan.GetString("setCtsOff", cultInfo);
+                btnRi.Text = resMan.GetString("set", cultInfo) + "Ring " + (Ri ? resMan.GetString("off", cultInfo) : resMan.GetString("on", cultInfo));
+                btnDcd.Text = resMan.GetString("set", cultInfo) + "DCD " + (Dcd ? resMan.GetString("off", cultInfo) : resMan.GetString("on", cultInfo));
+                btnDsr.Text = resMan.GetString("set", cultInfo) + "DSR " + (Dsr ? resMan.GetString("off", cultInfo) : resMan.GetString("on", cultInfo));
+                btnCts.Text = resMan.GetString("set", cultInfo) + "CTS " + (Cts ? resMan.GetString("off", cultInfo) : resMan.GetString("on", cultInfo));
                 labelEditLog.Text = resMan.GetString("logData", cultInfo);
                 this.Text = resMan.GetString("formText", cultInfo);
 
@@ -1277,8 +1286,9 @@ namespace CSExample
                 if (axVSPortAx1.IsCreated)
                 {
                     // Clearing this flag makes both transfer loops leave their while loops on
-                    // their next pass.
-                    isTransmitting = false;
+                    // their next pass. While an application holds the port open, the port and the
+                    // loops stay.
+                    isTransmitting = axVSPortAx1.IsOpened;
                     // The port is deleted only while no application holds it open. Otherwise it
                     // stays and a warning is shown.
                     if (!axVSPortAx1.IsOpened && axVSPortAx1.Delete())
@@ -1309,6 +1319,7 @@ namespace CSExample
                         BuildPortSettings();
 
                         isTransmitting = true;
+                        var round = ++transferRound;
 
                         // Runs synchronously on the UI thread. The loops below start only if it
                         // leaves a SessionId.
@@ -1325,7 +1336,7 @@ namespace CSExample
 
                             Task.Run(async () =>
                             {
-                                await ReadDataFromIpBridge(ip);
+                                await ReadDataFromIpBridge(ip, round);
                             });
                         }
                         else
@@ -1543,6 +1554,8 @@ namespace CSExample
             textBoxVirtualSettings.Text = textBoxVirtualSettings.Text.ToUpper();
             // Expected format is "baud,parity,databits,stopbits[,flow]". At least three commas are
             // needed, because the baud, parity and data-bit fields are each cut at the next comma.
+            // Text of another form is not applied.
+            if (!Regex.IsMatch(textBoxVirtualSettings.Text, @"^\s*\d{1,9}\s*,[^,]+,\s*\d{1,9}\s*,[^,]+(,.+)?$")) return;
             var end = textBoxVirtualSettings.Text.IndexOf(",", 0);
             var newStr = textBoxVirtualSettings.Text.Substring(0, end);
             axVSPortAx1.Baudrate = Convert.ToInt32(newStr);

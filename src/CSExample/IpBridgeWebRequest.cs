@@ -27,7 +27,7 @@ namespace CSExample
                 request = (HttpWebRequest)WebRequest.Create(url);
                 request.ServerCertificateValidationCallback += delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                                                                     {
-                                                                        return true;
+                                                                        return sslPolicyErrors == SslPolicyErrors.None;
                                                                     };
                 request.KeepAlive = false;
                 request.ProtocolVersion = HttpVersion.Version10;
@@ -77,7 +77,7 @@ namespace CSExample
                 request = (HttpWebRequest)WebRequest.Create(url);
                 request.ServerCertificateValidationCallback += delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
-                    return true;
+                    return sslPolicyErrors == SslPolicyErrors.None;
                 };
                 request.KeepAlive = false;
                 request.ProtocolVersion = HttpVersion.Version10;
@@ -133,7 +133,7 @@ namespace CSExample
                 request = (HttpWebRequest)WebRequest.Create(url);
                 request.ServerCertificateValidationCallback += delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
-                    return true;
+                    return sslPolicyErrors == SslPolicyErrors.None;
                 };
                 request.KeepAlive = true;
                 request.ProtocolVersion = HttpVersion.Version10;
@@ -203,7 +203,7 @@ namespace CSExample
                 request = (HttpWebRequest)WebRequest.Create(url);
                 request.ServerCertificateValidationCallback += delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                                                                 {
-                                                                    return true;
+                                                                    return sslPolicyErrors == SslPolicyErrors.None;
                                                                 };
                 request.KeepAlive = true;
                 request.ProtocolVersion = HttpVersion.Version10;
