@@ -263,8 +263,8 @@ namespace CSExample
                 e.DrawBackground();
             }
 
-            var _tabFont = new Font("Arial Narrow", (float) 9.75,
-                FontStyle.Bold, GraphicsUnit.Point, (byte) 238);
+            var _tabFont = new Font("Arial Narrow", 9.75F,
+                FontStyle.Bold, GraphicsUnit.Point, 238);
             // Draw string. Center the text.
             var _stringFlags = new StringFormat();
             _stringFlags.Alignment = StringAlignment.Center;
@@ -431,7 +431,7 @@ namespace CSExample
             tabControl.Controls.Add(tabPageSerial);
             tabControl.Cursor = Cursors.Default;
             tabControl.DrawMode = System.Windows.Forms.TabDrawMode.OwnerDrawFixed;
-            tabControl.Font = new System.Drawing.Font("Arial Narrow", (float)9.75, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, 238);
+            tabControl.Font = new System.Drawing.Font("Arial Narrow", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, 238);
             tabControl.ImeMode = System.Windows.Forms.ImeMode.NoControl;
             tabControl.ItemSize = new System.Drawing.Size(windowWidth / 2 - 2, 30);
             tabControl.Location = new System.Drawing.Point(0, 30);
