@@ -351,14 +351,14 @@ namespace CSExample
 
             languageComboBox = new ComboBox();
 
-            var seletedLanguage = ReadSetting("language");
-            if (seletedLanguage.Equals("Not Found"))
+            var selectedLanguage = ReadSetting("language");
+            if (selectedLanguage.Equals("Not Found"))
             {
-                seletedLanguage = "en";
-                AddUpdateAppSettings("language", seletedLanguage);
+                selectedLanguage = "en";
+                AddUpdateAppSettings("language", selectedLanguage);
             }
 
-            cultInfo = CultureInfo.CreateSpecificCulture(seletedLanguage);
+            cultInfo = CultureInfo.CreateSpecificCulture(selectedLanguage);
             quadWidth = windowWidth / 4 - 20;
             detectedNetworkLabel = new System.Windows.Forms.Label();
             detectedNetworkComboBox = new System.Windows.Forms.ComboBox();
@@ -417,7 +417,7 @@ namespace CSExample
             languageComboBox.Items.Add("EN");
             languageComboBox.Items.Add("HU");
             languageComboBox.Items.Add("DE");
-            languageComboBox.SelectedIndex = languageComboBox.Items.IndexOf(seletedLanguage.ToUpper());
+            languageComboBox.SelectedIndex = languageComboBox.Items.IndexOf(selectedLanguage.ToUpper());
             languageComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
             languageComboBox.TabStop = false;
             languageComboBox.SelectedValueChanged += new System.EventHandler(this.languageComboBox_selectedValueChanged);
@@ -1018,10 +1018,10 @@ namespace CSExample
         {
             while (isTransmitting && SessionId != null)
             {
-                int l;
+                int len;
                 if (!(SerialQueue.IsEmpty))
                 {
-                    String ret = IpBridgeRequest.SendSerialData(ip, SessionId, SerialQueue, isHttpsCheckBox.Checked, out l);
+                    String ret = IpBridgeRequest.SendSerialData(ip, SessionId, SerialQueue, isHttpsCheckBox.Checked, out len);
                     if (!ret.Equals("OK"))
                     {
                         AddLog(resMan.GetString("errorSendingData", cultInfo) +ret);
@@ -1094,11 +1094,11 @@ namespace CSExample
                 foreach (var ip in DetectedBroadcastList)
                     try
                     {
-                        var remoteNetrworkEndPoint = new IPEndPoint(ip, 2000);
+                        var remoteNetworkEndPoint = new IPEndPoint(ip, 2000);
 
                         var data = Encoding.ASCII.GetBytes("PIN#");
 
-                        udpClient.Send(data, data.Length, remoteNetrworkEndPoint);
+                        udpClient.Send(data, data.Length, remoteNetworkEndPoint);
                     }
                     catch (Exception)
                     {
@@ -1219,9 +1219,9 @@ namespace CSExample
             {
                 // Lower-casing gives the culture code stored in the settings, for example "HU"
                 // becomes "hu".
-                var seletectedLanguage = languageComboBox.Items[languageComboBox.SelectedIndex].ToString().ToLower();
-                AddUpdateAppSettings("language", seletectedLanguage);
-                cultInfo = CultureInfo.CreateSpecificCulture(seletectedLanguage);
+                var selectedLanguage = languageComboBox.Items[languageComboBox.SelectedIndex].ToString().ToLower();
+                AddUpdateAppSettings("language", selectedLanguage);
+                cultInfo = CultureInfo.CreateSpecificCulture(selectedLanguage);
 
                 tabPageSearch.Text = resMan.GetString("ipBridgeDetector", cultInfo);
                 tabPageSerial.Text = resMan.GetString("virtualSerialPortSettings", cultInfo);
