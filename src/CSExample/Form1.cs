@@ -661,7 +661,7 @@ namespace CSExample
             serialPortSettingsGroupBox.Controls.Add(btnCts);
             serialPortSettingsGroupBox.Font = this.defaultRegularFont;
             serialPortSettingsGroupBox.Location = new System.Drawing.Point(6, 37);
-            serialPortSettingsGroupBox.Name = "groupBox3";
+            serialPortSettingsGroupBox.Name = "serialPortSettingsGroupBox";
             serialPortSettingsGroupBox.Size = new System.Drawing.Size(windowWidth - 24, 96);
             serialPortSettingsGroupBox.TabIndex = 15;
             serialPortSettingsGroupBox.TabStop = false;
@@ -1176,7 +1176,6 @@ namespace CSExample
 
             textBoxVirtualSettings.Enabled = !Enable;
 
-            btnSettings.Enabled            = !Enable;
             btnSettings.Enabled = !Enable;
             if (!Enable)
             {
