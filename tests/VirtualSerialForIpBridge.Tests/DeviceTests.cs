@@ -14,7 +14,7 @@ using Xunit;
 
 namespace VirtualSerialForIpBridge.Tests
 {
-    /// <summary>The jobs that need the device, with the device stand-in on 127.0.0.1.</summary>
+    /// <summary>The tests that need the device, with the device stand-in on 127.0.0.1.</summary>
     public class DeviceTests : IDisposable
     {
         private readonly int devicePort = Ui.FreePort();
