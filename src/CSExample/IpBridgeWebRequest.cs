@@ -59,7 +59,7 @@ namespace CSExample
                 Form1.SessionId = niceresponse["session"].ToString();
                 return "OK";
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return "ERROR";
             }
@@ -108,14 +108,14 @@ namespace CSExample
                         return errorMessage;
                     }
                 } 
-                catch (Exception e)
+                catch (Exception)
                 {
                     //does not have an errormessage
                     return "OK";
                 }
                 return "OK";
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return "ERROR";
             }
@@ -177,14 +177,14 @@ namespace CSExample
                         return errorMessage;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     //does not have an errormessage
                     return "OK";
                 }
                 return "OK";
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 len = -1;
                 return "ERROR";
@@ -236,7 +236,7 @@ namespace CSExample
                         return null;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     //does not have an errormessage
                 }
@@ -245,7 +245,7 @@ namespace CSExample
                 byte[] realData = Convert.FromBase64String(dataString64);
                 return realData;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
